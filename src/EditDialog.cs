@@ -649,10 +649,10 @@ namespace Imiji
         /// <summary>
         /// Index 0 keeps the original format, so the format for index k is Formats[k - 1].
         /// </summary>
-        private static readonly string[] FormatLabels = { "원래대로", "JPG", "PNG", "BMP", "TIFF" };
+        internal static readonly string[] FormatLabels = { "원래대로", "JPG", "PNG", "BMP", "TIFF" };
         /// <summary>
         /// Must match the quality labels in order.
         /// </summary>
-        private static readonly int[] Qualities = { 100, 95, 90, 80, 70 };
+        internal static readonly int[] Qualities = { 100, 95, 90, 80, 70 };
     }
 }

@@ -44,4 +44,31 @@ namespace Imiji {
         public double X, Y, W, H;
         public bool LineEnd;
     }
+
+    /// <summary>
+    /// One search hit: the page and the boxes of the found text on it.
+    /// </summary>
+    internal sealed class SearchHit
+    {
+        public SearchHit(int page, Rect[] rects) { Page = page; Rects = rects; }
+        public int Page { get; private set; }
+        public Rect[] Rects { get; private set; }
+    }
+
+    /// <summary>
+    /// A moving picture as whole frames, each with how long it stays on screen.
+    /// </summary>
+    internal sealed class AnimFrames
+    {
+        public List<BitmapSource> Frames = new List<BitmapSource>();
+        public List<TimeSpan> Delays = new List<TimeSpan>();
+    }
+
+    /// <summary>
+    /// 열지 못한 까닭을 사용자에게 그대로 보여 줄 수 있는 오류.
+    /// </summary>
+    internal sealed class OpenException : Exception
+    {
+        public OpenException(string message) : base(message) { }
+    }
 }
