@@ -319,14 +319,17 @@ namespace Imiji
                 // FormatFor returns.
                 if (fmt == "gif") fmt = "png";
                 string outName = ImageEdit.SafeName(Path.GetFileNameWithoutExtension(_name) + "_판서");
-                // UniquePath picks a name that does not collide, so repeated saves create new
-                // files and never overwrite one.
-                string path = ImageEdit.UniquePath(_src.OutputFolder, outName, fmt);
+                // The strokes in this file; one drawn or erased while encoding runs is not.
+                var drawn = new System.Windows.Ink.StrokeCollection(_ink.Strokes);
                 var bytes = await Task.Run(() => ImageEdit.Encode(rtb, fmt, 100));
+                // UniquePath picks a name that does not collide, so repeated saves create new
+                // files and never overwrite one. It runs after encoding, right before the write,
+                // so a save still encoding cannot pick the same name.
+                string path = ImageEdit.UniquePath(_src.OutputFolder, outName, fmt);
                 File.WriteAllBytes(path, bytes);
-                // Marked saved only after the bytes are written. A failure leaves the flag false,
-                // so closing still asks.
-                _saved = true;
+                // Marked saved only after the bytes are written, and only while the strokes are
+                // still those in the file. A failure leaves the flag false, so closing still asks.
+                _saved = drawn.Count == _ink.Strokes.Count && drawn.All(_ink.Strokes.Contains);
                 _status.Foreground = DialogUi.Res<Brush>("StOk");
                 _status.Text = "저장했습니다: " + Path.GetFileName(path);
                 AppInfo.ShowInFolder(path);

@@ -1153,6 +1153,9 @@ namespace Imiji
             // its edge.
             _edgeAt = DateTime.MinValue;
             await OpenFileAsync(next);
+            // A failed open, or one refused while busy, leaves _path on the old archive; then
+            // nothing was opened to report or to move to its last page.
+            if (_path != next) return;
             ShowToast(Path.GetFileNameWithoutExtension(next), dir > 0 ? "다음 권을 열었습니다" : "앞 권을 열었습니다");
             // When going backward, the new archive opens on its last page, so reading continues
             // without a jump.

@@ -1150,7 +1150,9 @@ internal sealed class PageViewer
     if (_src == null) return;
     foreach (int p in _visuals.Keys.ToList())
     {
-      if (_animChecked.Contains(p)) continue;
+      // A page that left the view while an earlier page's query ran is skipped unmarked, so it is
+      // checked again when it reappears.
+      if (_animChecked.Contains(p) || !_visuals.ContainsKey(p)) continue;
       // Marked before the await so overlapping StartAnimations calls don't query the same page
       // twice; StopAnimation clears the mark so the page is checked again when it reappears.
       _animChecked.Add(p);

@@ -208,6 +208,7 @@ namespace Imiji
                 {
                     text.AppendLine(line.Text);
                     var words = line.Words;
+                    int lineStart = res.Words.Count;
                     for (int i = 0; i < words.Count; i++)
                     {
                         var b = words[i].BoundingRect;
@@ -218,6 +219,14 @@ namespace Imiji
                             Text = words[i].Text, X = b.X, Y = b.Y, W = b.Width, H = b.Height,
                             LineEnd = i == words.Count - 1
                         });
+                    }
+                    // When the line's last word was skipped, the last kept word ends the line, so
+                    // the line does not merge into the next one.
+                    if (res.Words.Count > lineStart)
+                    {
+                        var last = res.Words[res.Words.Count - 1];
+                        last.LineEnd = true;
+                        res.Words[res.Words.Count - 1] = last;
                     }
                 }
                 res.Text = text.ToString();
