@@ -422,8 +422,8 @@ namespace Imiji
             {
                 // With a fixed ratio only corner handles (even indices) are shown, matching
                 // HitHandle, since moving one side alone would break the ratio.
-                bool edge = _ratio <= 0 || i % 2 == 0;          // 비율을 정하면 모서리 점만 보입니다.
-                _handles[i].Visibility = edge ? Visibility.Visible : Visibility.Collapsed;
+                bool shown = _ratio <= 0 || i % 2 == 0;          // 비율을 정하면 모서리 점만 보입니다.
+                _handles[i].Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
                 _handles[i].Width = _handles[i].Height = hs;
                 _handles[i].StrokeThickness = 1.5 / Math.Max(.02, vb);
                 Canvas.SetLeft(_handles[i], pts[i].X - hs / 2);

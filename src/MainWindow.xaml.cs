@@ -300,9 +300,9 @@ namespace Imiji
 
         private void OnViewerZoom()
         {
-            // Zoom is a scale factor, so multiplying by ThumbBox (100) gives the percent shown.
+            // Zoom is a scale factor, so multiplying by 100 gives the percent shown.
             // For example, a zoom of 1.25 shows "125%".
-            string z = Math.Round(_viewer.Zoom * ThumbBox) + "%";
+            string z = Math.Round(_viewer.Zoom * 100) + "%";
             ZoomText.Text = z;
             BtnZoom.ToolTip = _viewer.Mode == ZoomMode.FitWidth ? "지금: 폭 맞춤 " + z
                            : _viewer.Mode == ZoomMode.FitPage ? "지금: 쪽 맞춤 " + z
@@ -361,7 +361,7 @@ namespace Imiji
             {
                 int pp = p;
                 // A preset is checked when the custom zoom rounds to it within half a percent.
-                AddMenu(menu, pp + "%", _viewer.Mode == ZoomMode.Custom && Math.Abs(_viewer.Zoom * ThumbBox - pp) < 0.5, () => _viewer.SetZoom(pp / ThumbBox));
+                AddMenu(menu, pp + "%", _viewer.Mode == ZoomMode.Custom && Math.Abs(_viewer.Zoom * 100 - pp) < 0.5, () => _viewer.SetZoom(pp / 100.0));
             }
             menu.PlacementTarget = BtnZoom;
             menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
@@ -673,11 +673,11 @@ namespace Imiji
             else SetStatus("'" + text + "' " + _hits.Count + "곳 찾음", "StOk");
         }
 
-        private void UpdateSearchCount(int doneP, int total)
+        private void UpdateSearchCount(int donePages, int total)
         {
             if (_hits.Count == 0) SearchCount.Text = _searchDone ? "없음" : "찾는 중";
             else SearchCount.Text = (_hitIndex + 1) + " / " + _hits.Count + (_searchDone ? "" : "+");
-            SearchCount.ToolTip = _searchDone ? null : doneP + " / " + total + "쪽 찾음";
+            SearchCount.ToolTip = _searchDone ? null : donePages + " / " + total + "쪽 찾음";
         }
 
         private void MoveHit(int dir)

@@ -91,15 +91,15 @@ namespace Imiji
                 double scale = Math.Min(_box.Width / pw, _box.Height / ph);
                 double w = pw * scale, h = ph * scale;
                 // The bitmap is sized for 300 dpi at its printed width; example: 700 units wide is
-                // 7.29 inches, so maxSide 2188.
-                int maxSide = (int)Math.Ceiling(w / 96.0 * Dpi);
+                // 7.29 inches, so 2188 pixels.
+                int pixelWidth = (int)Math.Ceiling(w / 96.0 * Dpi);
 
                 var visual = new DrawingVisual();
                 using (DrawingContext dc = visual.RenderOpen())
                 {
                     try
                     {
-                        BitmapSource img = _doc.Render(p, maxSide, rot, true);
+                        BitmapSource img = _doc.Render(p, pixelWidth, rot, true);
                         // The image is centred in the printable box, not on the whole sheet.
                         dc.DrawImage(img, new Rect(_box.X + (_box.Width - w) / 2, _box.Y + (_box.Height - h) / 2, w, h));
                     }

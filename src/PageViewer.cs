@@ -219,14 +219,14 @@ internal sealed class PageViewer
     int page = _current;
     // Fit mode is reset only when the layout kind changes; changing pairing, RTL or cover keeps
     // the user's chosen mode.
-    bool dispatch = layout != _layout;
+    bool kindChanged = layout != _layout;
     _layout = layout; _perSpread = perSpread; _rtl = rtl; _cover = cover;
     BuildSpreads();
     // The spread is taken before Relayout because flip layout lays out only _curSpread.
     _curSpread = _spreadOf[page];
     _commonW = -1;
     ClearVisuals();
-    if (dispatch) Mode = layout == ViewLayout.Flip ? ZoomMode.FitWidth : ZoomMode.FitPage;
+    if (kindChanged) Mode = layout == ViewLayout.Flip ? ZoomMode.FitWidth : ZoomMode.FitPage;
     if (Mode != ZoomMode.Custom) _zoom = FitZoom(Mode);
     Relayout();
     _sv.UpdateLayout();

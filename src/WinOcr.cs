@@ -337,12 +337,12 @@ namespace Imiji
         {
             // Empty input yields a placeholder, so callers never join an empty page.
             if (string.IsNullOrEmpty(s)) return "(읽은 글자 없음)";
-            string[] raw = s.Replace("\r\n", "\n").Split('\n');
+            string[] lines = s.Replace("\r\n", "\n").Split('\n');
             var sb = new System.Text.StringBuilder();
             int blanks = 0;
-            foreach (string linen in raw)
+            foreach (string raw in lines)
             {
-                string line = linen.TrimEnd();
+                string line = raw.TrimEnd();
                 if (line.Length == 0)
                 {
                     // The first blank line in a run is kept and later ones are skipped; blanks
