@@ -37,10 +37,10 @@ namespace Imiji
         bool _saved = true;
         readonly System.Collections.Generic.List<System.Windows.Ink.Stroke> _undo = new System.Collections.Generic.List<System.Windows.Ink.Stroke>();
 
-        static readonly System.Windows.Media.Color[] PenColors = {
-            System.Windows.Media.Color.FromRgb(0x11, 0x11, 0x11),
-            System.Windows.Media.Color.FromRgb(0xDC, 0x26, 0x26),
-            System.Windows.Media.Color.FromRgb(0x25, 0x63, 0xEB)
+        static readonly Color[] PenColors = {
+            Color.FromRgb(0x11, 0x11, 0x11),
+            Color.FromRgb(0xDC, 0x26, 0x26),
+            Color.FromRgb(0x25, 0x63, 0xEB)
         };
         static readonly string[] PenNames = { "검정", "빨강", "파랑" };
         static readonly double[] Widths = { 2, 4, 8 };
@@ -137,7 +137,7 @@ namespace Imiji
             new DrawDialog(owner, src, index)._win.ShowDialog();
         }
 
-        static StackPanel Swatch(System.Windows.Media.Color c, string text, bool bar)
+        static StackPanel Swatch(Color c, string text, bool bar)
         {
             var sp = new StackPanel { Orientation = Orientation.Horizontal };
             FrameworkElement dot;
@@ -201,7 +201,7 @@ namespace Imiji
                     var tb = new TransformedBitmap(_full, new ScaleTransform(f, f));
                     // Frozen so the bitmap made inside Task.Run can be used on the UI thread.
                     tb.Freeze();
-                    return (BitmapSource)tb;
+                    return tb;
                 });
             }
             catch (Exception ex) { _status.Text = "사진을 읽지 못했습니다: " + ex.Message; return; }

@@ -211,7 +211,7 @@ namespace Imiji
             Grid.SetColumn(card, 2);
             body.Children.Add(card);
 
-            _win.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Escape) _win.Close(); };
+            _win.KeyDown += (_, e) => { if (e.Key == Key.Escape) _win.Close(); };
             _win.Loaded += async (_, __) => await LoadAsync();
         }
 
@@ -239,7 +239,7 @@ namespace Imiji
                     double r = 1600.0 / m;
                     var s = new TransformedBitmap(_full, new ScaleTransform(r, r));
                     s.Freeze();
-                    return (BitmapSource)s;
+                    return s;
                 });
             }
             catch (Exception e)
@@ -610,9 +610,8 @@ namespace Imiji
             {
                 var full = _full;
                 // GIF는 읽어 둔 한 장으로 만들면 움직임이 사라지므로, 원본에서 새로 열어 고칩니다.
-                var src = _src; int index = _index;
                 var bytes = await System.Threading.Tasks.Task.Run(() =>
-                    fmt == "gif" ? ImageEdit.Make(src, index, o, fmt)
+                    fmt == "gif" ? ImageEdit.Make(_src, _index, o, fmt)
                                  : ImageEdit.Encode(ImageEdit.Apply(full, o), fmt, o.Quality));
                 var size = ImageEdit.ResultSize(new Size(full.PixelWidth, full.PixelHeight), o);
                 // The file name is chosen after encoding, and the test mode reports it without

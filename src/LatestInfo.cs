@@ -1,6 +1,4 @@
-using System;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
 
 namespace Imiji
 {

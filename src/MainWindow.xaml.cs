@@ -359,9 +359,8 @@ namespace Imiji
             menu.Items.Add(new Separator());
             foreach (int p in new[] { 50, 75, 100, 125, 150, 200, 300, 400 })
             {
-                int pp = p;
                 // A preset is checked when the custom zoom rounds to it within half a percent.
-                AddMenu(menu, pp + "%", _viewer.Mode == ZoomMode.Custom && Math.Abs(_viewer.Zoom * 100 - pp) < 0.5, () => _viewer.SetZoom(pp / 100.0));
+                AddMenu(menu, p + "%", _viewer.Mode == ZoomMode.Custom && Math.Abs(_viewer.Zoom * 100 - p) < 0.5, () => _viewer.SetZoom(p / 100.0));
             }
             menu.PlacementTarget = BtnZoom;
             menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
@@ -928,8 +927,7 @@ namespace Imiji
                 else
                 {
                     InfoBody.Children.Add(InfoText(r.Key, "Faint", 12, false, 8));
-                    var val = InfoText(r.Value, "Ink", 13, false, top: 2);
-                    InfoBody.Children.Add(val);
+                    InfoBody.Children.Add(InfoText(r.Value, "Ink", 13, false, 2));
                 }
             }
         }
@@ -1044,10 +1042,7 @@ namespace Imiji
             var menu = new ContextMenu { FontFamily = (FontFamily)FindResource("Pret"), FontSize = 14.0,
                                          PlacementTarget = BtnSlide, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
             foreach (int sec in new[] { 2, 3, 5, 10, 20 })
-            {
-                int s = sec;
-                AddMenu(menu, s + "초마다 넘기기", s == _slideSec, () => StartSlide(s));
-            }
+                AddMenu(menu, sec + "초마다 넘기기", sec == _slideSec, () => StartSlide(sec));
             menu.IsOpen = true;
         }
 

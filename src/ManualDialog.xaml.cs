@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -24,7 +23,7 @@ namespace Imiji
             // The window has no title bar, so it is dragged by its body instead. DragMove throws
             // if the left button is no longer down when it runs, so the exception is swallowed
             // rather than allowed to crash the help window.
-            this.MouseLeftButtonDown += (s, e) => { try { DragMove(); } catch { } };
+            MouseLeftButtonDown += (s, e) => { try { DragMove(); } catch { } };
         }
 
         /// <summary>
@@ -208,7 +207,7 @@ namespace Imiji
             border.SetValue(Border.CornerRadiusProperty, new CornerRadius(12));
             // TemplateBinding passes the button's Background, which comes from the SecondaryButton
             // style, through to the border. Without it the square template would have no fill.
-            border.SetValue(Border.BackgroundProperty, new System.Windows.TemplateBindingExtension(Button.BackgroundProperty));
+            border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Button.BackgroundProperty));
             border.SetValue(Border.PaddingProperty, new Thickness(14, 0, 14, 0));
             var content = new FrameworkElementFactory(typeof(ContentPresenter));
             content.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);

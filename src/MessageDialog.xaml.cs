@@ -33,7 +33,7 @@ namespace Imiji
             }
             else BtnSecondary.Content = secondary;
 
-            this.MouseLeftButtonDown += (s, e) => { try { DragMove(); } catch { } };   // 창 몸체 끌기
+            MouseLeftButtonDown += (s, e) => { try { DragMove(); } catch { } };   // 창 몸체 끌기
         }
 
         /// <summary>알림 (단추: 닫기).</summary>

@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Printing;
-using WpfImage = System.Windows.Controls.Image;
 
 namespace Imiji
 {

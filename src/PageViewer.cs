@@ -1169,18 +1169,16 @@ internal sealed class PageViewer
           || !_visuals.ContainsKey(p) || _anims.ContainsKey(p)) continue;
       var st = new AnimState { Anim = anim, Index = 0 };
       st.Timer = new DispatcherTimer { Interval = anim.Delays[0] };
-      // A separate copy of the loop variable for the timer closure.
-      int page = p;
       st.Timer.Tick += (s, e) =>
       {
         PageVisual v;
         // The timer stops itself once its page has scrolled out of view.
-        if (!_visuals.TryGetValue(page, out v)) { StopAnimation(page); return; }
+        if (!_visuals.TryGetValue(p, out v)) { StopAnimation(p); return; }
         st.Index = (st.Index + 1) % st.Anim.Frames.Count;
         v.Image.Source = st.Anim.Frames[st.Index];
         st.Timer.Interval = st.Anim.Delays[st.Index];
       };
-      _anims[page] = st;
+      _anims[p] = st;
       _visuals[p].Image.Source = anim.Frames[0];
       st.Timer.Start();
     }

@@ -101,10 +101,10 @@ namespace Imiji {
         {
             // With only the current picture, the name comes from that picture, falling back to
             // imiji when it has no name.
-            if (!_all) return System.IO.Path.GetFileNameWithoutExtension(_src.PageName(_current) ?? "imiji");
-            if (_src is FolderImageSource f) return new System.IO.DirectoryInfo(f.Folder).Name;
+            if (!_all) return Path.GetFileNameWithoutExtension(_src.PageName(_current) ?? "imiji");
+            if (_src is FolderImageSource f) return new DirectoryInfo(f.Folder).Name;
             var sn = _src.SourceName;
-            if (!string.IsNullOrEmpty(sn)) return System.IO.Path.GetFileNameWithoutExtension(sn);
+            if (!string.IsNullOrEmpty(sn)) return Path.GetFileNameWithoutExtension(sn);
             return "imiji";
         }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
@@ -34,7 +33,7 @@ namespace Imiji
             _s = s;
             _fitA4 = fitA4;
             _quality = quality;
-            Raw("%PDF-1.4\n%" + "âãÏÓ" + "\n");
+            Raw("%PDF-1.4\n%âãÏÓ\n");
             _offsets.Add(0);
             // Objects 1 and 2 are reserved for the catalog and page tree, which are written last
             // once every page id is known.
