@@ -261,9 +261,8 @@ internal sealed class PageViewer
     }
     else
     {
-      // Leaves 7 units above the spread, about half the 14-unit gap, so its shadow edge stays
-      // visible.
-      _sv.ScrollToVerticalOffset(Math.Max(0, _sTop[s] - 7));
+      // Leaves half the gap above the spread, so its shadow edge stays visible.
+      _sv.ScrollToVerticalOffset(Math.Max(0, _sTop[s] - Gap / 2));
       CenterHorizontally(s);
     }
     int first = _spreads[s][0];
@@ -648,7 +647,7 @@ internal sealed class PageViewer
     else
     {
       double vy = _sv.VerticalOffset, vh = Math.Max(1, _sv.ViewportHeight);
-      // Half a viewport above and above and a screen-and-a-half below are kept live, so scrolling
+      // Half a viewport above and a screen-and-a-half below are kept live, so scrolling
       // reveals already-rendered pages.
       int first = FindSpread(vy - vh * 0.5), last = FindSpread(vy + vh * 1.5);
       for (int s = first; s <= last; s++) foreach (int p in _spreads[s]) show.Add(p);
@@ -725,7 +724,7 @@ internal sealed class PageViewer
     // flip layout only: a wheel tick that can't scroll further steps to the
     // next/previous spread, or reports the edge when there is none
     if (_layout != ViewLayout.Flip || PageCount == 0) return;
-    // Ctrl+wheel is left to the owner, presumably for zooming.
+    // Ctrl+wheel is left to the owner, which zooms with it.
     if ((Keyboard.Modifiers & ModifierKeys.Control) != 0) return;
     bool down = e.Delta < 0;
     bool noScroll = _sv.ExtentHeight <= _sv.ViewportHeight + 1;
