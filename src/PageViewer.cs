@@ -659,8 +659,8 @@ internal sealed class PageViewer
       // those are forced.
       if (vy + vh >= _sv.ExtentHeight - 2) cs = _spreads.Count - 1;
       if (vy <= 1) cs = 0;
-      int first0 = _spreads[cs][0];
-      if (first0 != _current) { _current = first0; RaisePage(); }
+      int current = _spreads[cs][0];
+      if (current != _current) { _current = current; RaisePage(); }
     }
 
     foreach (int p in _visuals.Keys.Where(k => !show.Contains(k)).ToList())
